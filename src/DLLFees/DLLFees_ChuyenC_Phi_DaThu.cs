@@ -329,7 +329,7 @@ namespace DLLFees
                     {
                         HashTableAddKey(htbsoct, dro["soct"]);
                         HashTableAddKey(htbssocttonTai, dro["soctvp_thuoc"]);
-                        if ((dro["kho"]?.ToString() ?? "") == ((OTH.Adapter.HOSSytem.GetThamSo("cknoitru") == "1") ? "KB_CKNOITRU_1" : "KB"))
+                        if ((dro["kho"]?.ToString() ?? "") == ((CKNoiTru == "1") ? "KB.CHUYENVAO" : "KB"))
                         {
                             HashTableAddKey(htbssocttonTai, dro["soctvp_cls"]);
                             HashTableAddKey(htbssocttonTai, dro["soctvphd_cls"]);

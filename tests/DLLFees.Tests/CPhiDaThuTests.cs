@@ -50,7 +50,7 @@ namespace DLLFees.Tests
         }
 
         [Fact]
-        public void KiemTraChuyenVao_ReceiptOfExaminationStaysOutpatient()
+        public void ReceiptOfExaminationStaysOutpatient_InKiemTraChuyenVaoAndChuyenVao()
         {
             string cmd = "";
             cmd += " INSERT INTO current.thuchi (soct, mabn, makb, loai, loaibldv, thucthu, thucthuct) VALUES ('DT02A', 'DT02', 'KB02', 'pt', 0, 30000, 30000); ";
@@ -59,6 +59,17 @@ namespace DLLFees.Tests
             ExecuteSQL(cmd);
             Assert.False(CPhiDaThu.KiemTraChuyenVao("DT02", "KB02", "BA02"));
             Assert.False(CPhiDaThu.KiemTraChuyenVaoFEES("DT02", "KB02", "BA02"));
+
+            /* Với tham số cknoitru = 1, khám bệnh mang kho KB.CHUYENVAO: ChuyenVao lọc như KiemTraChuyenVao */
+            cmd = "";
+            cmd += " INSERT INTO current.thamso (ten, giatri) VALUES ('cknoitru', '1'); ";
+            cmd += " INSERT INTO current.thuchi (soct, mabn, makb, loai, loaibldv, thucthu, thucthuct) VALUES ('DT09A', 'DT09', 'KB09', 'pt', 0, 30000, 30000); ";
+            cmd += " INSERT INTO current.chidinhcls (mabn, makb, macls, dathu, soctvp) VALUES ('DT09', 'KB09', 'DT09KB', 1, 'DT09A'); ";
+            cmd += " INSERT INTO current.dmcls (macls, kho, sudung) VALUES ('DT09KB', 'KB.CHUYENVAO', 1); ";
+            ExecuteSQL(cmd);
+            Assert.False(CPhiDaThu.KiemTraChuyenVao("DT09", "KB09", "BA09"));
+            CPhiDaThu.ChuyenVao("DT09", "KB09", "BA09", "12", "2026", "thungan", "may1");
+            Assert.Equal("1", Get("SELECT count(*) FROM current.thuchi WHERE mabn = :mabn AND makb = 'KB09' AND noitru = 0", "DT09"));
         }
 
         [Fact]
