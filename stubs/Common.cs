@@ -56,11 +56,6 @@ namespace OTH.Common
             return !string.IsNullOrEmpty(pValue);
         }
 
-        public static int toToInt32(this object pValue)
-        {
-            return Convert.ToInt32(pValue, CultureInfo.InvariantCulture);
-        }
-
         /// <summary>
         /// Lỗi mới ghi tên hàm và các tham số, giữ lỗi gốc trong InnerException
         /// </summary>

@@ -391,11 +391,11 @@ namespace DLLFees
                     Boolean isTTBANoiTru = CheckIsBANTTheoDot(pMaBN, pMaKB, pMaBA);
                     {
                         scmd += " UPDATE    current.thuchi ";
-                        scmd += " SET       makb = " + pMaBA.toPgVAR() + ", noitru = " + (isTTBANoiTru ? 0 : 1).toToInt32() + ", chuyenptluu = " + pMaKB.toPgVAR() + " ";
+                        scmd += " SET       makb = " + pMaBA.toPgVAR() + ", noitru = " + (isTTBANoiTru ? 0 : 1) + ", chuyenptluu = " + pMaKB.toPgVAR() + " ";
                         scmd += " WHERE     mabn = " + pMaBN.toPgVAR() + " AND makb = " + pMaKB.toPgVAR() + " AND soct = " + soct.toPgVAR() + "; ";
 
                         scmd += " UPDATE    current.chidinhcls ";
-                        scmd += " SET       maba = " + pMaBA.toPgVAR() + ", noitru = " + (isTTBANoiTru ? 0 : 1).toToInt32() + " ";
+                        scmd += " SET       maba = " + pMaBA.toPgVAR() + ", noitru = " + (isTTBANoiTru ? 0 : 1) + " ";
                         scmd += " WHERE     mabn=" + pMaBN.toPgVAR() + " AND makb=" + pMaKB.toPgVAR() + " AND macls IN (" + macls_query + ")";
                         scmd += "   AND     dathu = 1 ";
                         if (loaibldv == "0" || loaibldv == "5")
