@@ -22,7 +22,6 @@ namespace OTH.Common
         /// </summary>
         public static string replacePgPara(this string pSQL, string pName, string pValue)
         {
-            if (pName.IsEmpty()) return pSQL;
             return Regex.Replace(pSQL, ":" + Regex.Escape(pName) + @"(?![A-Za-z0-9_])", m => pValue);
         }
 

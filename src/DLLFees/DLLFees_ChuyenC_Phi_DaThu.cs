@@ -765,7 +765,6 @@ namespace DLLFees
             cmd += "   AND     tc.chuyenptluu = " + pMaKB.toPgVAR() + " ";
             cmd += "   AND     tc.loaibldv IN (0, 1, 5) ";
             cmd += "   AND     tc.loai IN ('pt','ttu') ";
-            cmd = cmd.replacePgPara("", "");
             cmd = cmd.replacePgPara("mabn", pMaBN.toPgVAR());
             cmd = cmd.replacePgPara("makb", pMaKB.toPgVAR());
             cmd = cmd.replacePgPara("maba", pMaBA.toPgVAR());

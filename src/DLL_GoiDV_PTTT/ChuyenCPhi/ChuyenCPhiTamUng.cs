@@ -28,7 +28,6 @@ namespace DLLFees
             strHoTen += " SELECT holot ||' '|| ten ";
             strHoTen += " FROM current.dmbenhnhan ";
             strHoTen += " WHERE mabn = :mabn ";
-            strHoTen = strHoTen ?? "";
             strHoTen = strHoTen.replacePgPara("mabn", pMaBN.toPgVAR());
             string pHoTen = CmdPgSQL.GetString(strHoTen);
 
@@ -138,7 +137,6 @@ namespace DLLFees
             strSQL += " WHERE mabn = :mabn ";
             strSQL += "   AND maba = :maba ";
             strSQL += "   AND COALESCE(xoa,0) = 0 ";
-            strSQL = strSQL ?? "";
             strSQL = strSQL.replacePgPara("mabn", pMaBN.toPgVAR());
             strSQL = strSQL.replacePgPara("maba", pMaBA.toPgVAR());
 
@@ -148,7 +146,6 @@ namespace DLLFees
             strSQL0 += " WHERE     mabn = :mabn ";
             strSQL0 += "   AND     maba = :maba ";
             strSQL0 += "   AND     COALESCE(xoa,0) = 0 ";
-            strSQL0 = strSQL0 ?? "";
             strSQL0 = strSQL0.replacePgPara("mabn", pMaBN.toPgVAR());
             strSQL0 = strSQL0.replacePgPara("maba", pMaBA.toPgVAR());
 
@@ -159,7 +156,6 @@ namespace DLLFees
             string strHoTen = " SELECT holot ||' '|| ten ";
             strHoTen += " FROM current.dmbenhnhan ";
             strHoTen += " WHERE mabn = :mabn ";
-            strHoTen = strHoTen ?? "";
             strHoTen = strHoTen.replacePgPara("mabn", pMaBN.toPgVAR());
             string pHoTen = CmdPgSQL.GetString(strHoTen);
 
@@ -191,7 +187,6 @@ namespace DLLFees
                     strSQL1 += " WHERE mabn = :mabn ";
                     strSQL1 += "   AND makb = :makb ";
                     strSQL1 += "   AND COALESCE(xoa,0) = 1 ";
-                    strSQL1 = strSQL1 ?? "";
                     strSQL1 = strSQL1.replacePgPara("mabn", pMaBN.toPgVAR());
                     strSQL1 = strSQL1.replacePgPara("makb", pMaKB.toPgVAR());
 
@@ -230,7 +225,7 @@ namespace DLLFees
             }
             catch (Exception ex)
             {
-                throw ex.newException(new StackFrame().GetMethod(), pMaBN, pMaKB, pMaBA, pTaiKhoan, pTenMay, pThangKT, pNamKT); ;
+                throw ex.newException(new StackFrame().GetMethod(), pMaBN, pMaKB, pMaBA, pTaiKhoan, pTenMay, pThangKT, pNamKT);
             }
         }
 
