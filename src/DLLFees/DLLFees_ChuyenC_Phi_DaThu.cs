@@ -49,11 +49,7 @@ namespace DLLFees
         private static void HashTableAddKey(Hashtable ht, Object key)
         {
             if (ht == null) ht = new Hashtable();
-            string k = (key != null) ? key.ToString() : null;
-            if(k == null)
-            {
-                k = "";
-            }
+            string k = key?.ToString() ?? "";
             if (k != "" && !ht.ContainsKey(key))
                 ht.Add(key, "");
         }
@@ -202,7 +198,7 @@ namespace DLLFees
         /// </summary>
         public static Boolean KiemTraChuyenVaoFEES(String pMaBN, String pMaKB, String pMaBA)
         {
-            /* Nếu có phát sinh hòàn ứng, miễn giảm, thất thu nếu chuyển sẽ bị lỗi vì phần tiền tạm ứng chưa được xử lý */
+            /* Nếu có phát sinh hoàn ứng, miễn giảm, thất thu nếu chuyển sẽ bị lỗi vì phần tiền tạm ứng chưa được xử lý */
             if (PhatSinh_CHI_MG_TT_Ngoai(pMaBN, pMaKB))
             {
                 return false;
