@@ -150,7 +150,7 @@ namespace DLLFees
             strSQL0 = strSQL0.replacePgPara("maba", pMaBA.toPgVAR());
 
             decimal pDecTongTien = CmdPgSQL.GetString(strSQL).toDecimal();
-            decimal pDecTongTien0 = CmdPgSQL.GetString(strSQL0).toDecimal();
+            decimal pDecTamUng = CmdPgSQL.GetString(strSQL0).toDecimal();
 
 
             string strHoTen = " SELECT holot ||' '|| ten ";
@@ -160,7 +160,7 @@ namespace DLLFees
             string pHoTen = CmdPgSQL.GetString(strHoTen);
 
             string strSQL1 = "";
-            if (pDecTongTien == 0 && pDecTongTien0 > 0)
+            if (pDecTongTien == 0 && pDecTamUng > 0)
             {
                 try
                 {
@@ -206,7 +206,7 @@ namespace DLLFees
                 }
             }
             else
-                if (pDecTongTien0 > 0)
+                if (pDecTamUng > 0)
                 {
                     return "";
                 }
@@ -252,10 +252,10 @@ namespace DLLFees
             strSQL0 = strSQL0.replacePgPara("maba", pMaBA.toPgVAR());
 
             decimal pDecTongTien = CmdPgSQL.GetString(strSQL).toDecimal();//CPhi
-            decimal pDecTongTien0 = CmdPgSQL.GetString(strSQL0).toDecimal();//TamUng
+            decimal pDecTamUng = CmdPgSQL.GetString(strSQL0).toDecimal();
 
             //VD: Tạm ứng = 0 -> Vẫn có thể chuyển ra
-            if (pDecTongTien0 == 0) return true;
+            if (pDecTamUng == 0) return true;
             else
             {
                 if (pDecTongTien == 0) return true;
