@@ -74,8 +74,8 @@ namespace DLLFees
         private static bool PhatSinh_TU_MG_TT_Ngoai(String pMaBN, String pMaKB)
         {
             String cmd = "select coalesce(tamung,0) + coalesce(chi,0) + coalesce(miengiam,0) + coalesce(thatthu,0) from current.congno where mabn = " + pMaBN.toPgVAR() + " and makb = " + pMaKB.toPgVAR();
-            string sb = CmdPgSQL.GetString(cmd);
-            if (sb == "" || sb == "0") return false;
+            string sTong = CmdPgSQL.GetString(cmd);
+            if (sTong == "" || sTong == "0") return false;
             else return true;
         }
 
@@ -86,8 +86,8 @@ namespace DLLFees
         private static bool PhatSinh_CHI_MG_TT_Ngoai(String pMaBN, String pMaKB)
         {
             String cmd = "select coalesce(chi,0) + coalesce(miengiam,0) + coalesce(thatthu,0) from current.congno where mabn = " + pMaBN.toPgVAR() + " and makb = " + pMaKB.toPgVAR();
-            string sb = CmdPgSQL.GetString(cmd);
-            if (sb == "" || sb == "0") return false;
+            string sTong = CmdPgSQL.GetString(cmd);
+            if (sTong == "" || sTong == "0") return false;
             else return true;
         }
 
